@@ -239,9 +239,9 @@ namespace BrasaVo.Lights
 
         // Both methods are private in the game.
         private readonly static Func<Container, long, bool> CheckAccess =
-            AccessTools.MethodDelegate<Func<Container, long, bool>>(AccessTools.Method(typeof(Container), "CheckAccess"), null, false);
+            AccessTools.MethodDelegate<Func<Container, long, bool>>(AccessTools.Method(typeof(Container), "CheckAccess"), null, false, new[] { typeof(Container), typeof(long) });
         private readonly static Func<Container, bool> ReloadContents =
-            AccessTools.MethodDelegate<Func<Container, bool>>(AccessTools.Method(typeof(Container), "Load"), null, false);
+            AccessTools.MethodDelegate<Func<Container, bool>>(AccessTools.Method(typeof(Container), "Load"), null, false, new[] { typeof(Container) });
 
         /// <summary>
         /// The default value has RetryAt 0 and Announced false, meaning no wait and no message yet.
