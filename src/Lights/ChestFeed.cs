@@ -154,8 +154,8 @@ namespace BrasaVo.Lights
             {
                 // Distance is tested first as the cheapest filter. best shrinks to the nearest
                 // found, and ties keep the earlier container.
-                float distance = (container.transform.position - firePosition).sqrMagnitude;
-                if (distance >= best)
+                float sqrDistance = (container.transform.position - firePosition).sqrMagnitude;
+                if (sqrDistance >= best)
                     continue;
 
                 ZNetView nview = ContainerNView(container);
@@ -176,7 +176,7 @@ namespace BrasaVo.Lights
                     continue;
 
                 found = container;
-                best = distance;
+                best = sqrDistance;
             }
 
             return found;
