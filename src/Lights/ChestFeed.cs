@@ -58,9 +58,9 @@ namespace BrasaVo.Lights
         // distance.
         public static Setting<float> Range;
         /// <summary>
-        /// Used only while Range is unregistered. It matches the setting's default.
+        /// The setting's default, also used while Range is unregistered.
         /// </summary>
-        private const float DefaultRange = 100f;
+        internal const float DefaultRange = 100f;
 
         // How long, in real seconds, a starved fire waits before it looks again:
         // a rate limit on the container search.

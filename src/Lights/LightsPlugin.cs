@@ -45,7 +45,7 @@ namespace BrasaVo.Lights
             ChestFeed.Range = Settings.Register(PluginName, Config.Bind(
                 "Lights",
                 "ContainerRange",
-                100f,
+                ChestFeed.DefaultRange,
                 "ChestFed mode only: how far, in metres, a light will reach for its fuel. " +
                 "Only containers the player near the light could open themselves are used: " +
                 "never someone else's private chest, or one inside a ward that player is not permitted on."));
